@@ -343,7 +343,7 @@ namespace Briberio {
                         // Only four-field lines with a relative path free of ".." are used, which
                         // keeps every delete inside the install folder.
                         if (f.Length != 4 || f[3].Contains("..") || Path.IsPathRooted(f[3])) continue;
-                        string yol = Path.Combine(dir, f[3].Replace('/', '\\'));
+                        string yol = Path.Combine(dir, f[3].Replace('/', Path.DirectorySeparatorChar));
                         try {
                             if (File.Exists(yol)) { File.SetAttributes(yol, FileAttributes.Normal); File.Delete(yol); sayı++; }
                             // Deletes empty parent folders, stopping at the first non-empty one

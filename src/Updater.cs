@@ -38,9 +38,9 @@ namespace Briberio
         // the path of rel in the game folder; rel has to name something inside it
         string Full(string rel)
         {
-            string path = Path.Combine(Dir, rel.Replace('/', '\\'));
-            string root = Path.GetFullPath(string.IsNullOrEmpty(Dir) ? "." : Dir).TrimEnd('\\', '/') + "\\";
-            // The root gets a trailing backslash so that a sibling folder such as "Game2" does not
+            string path = Path.Combine(Dir, rel.Replace('/', Path.DirectorySeparatorChar));
+            string root = Path.GetFullPath(string.IsNullOrEmpty(Dir) ? "." : Dir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            // The root gets a trailing separator so that a sibling folder such as "Game2" does not
             // pass as inside "Game". A .. in rel is resolved by GetFullPath before the test.
             if (!Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 throw new IOException(Program.T("Oyun klasörünün dışında bir yol: ", "A path outside the game folder: ") + rel);
@@ -365,9 +365,9 @@ namespace Briberio
         static string AltOf(string path)
         {
             if (!path.StartsWith("Briberio_Data/")) return path == "Briberio.exe" ? "PinguArena.exe" : null;
-            // 13 is the length of "Briberio_Data/". Example: "Briberio_Data/a.bin" becomes
+            // 14 is the length of "Briberio_Data/". Example: "Briberio_Data/a.bin" becomes
             // "PinguArena_Data/a.bin".
-            return "PinguArena_Data/" + path.Substring(13);
+            return "PinguArena_Data/" + path.Substring(14);
         }
 
         string Describe(Exception ex)
