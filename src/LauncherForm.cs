@@ -66,6 +66,7 @@ namespace Briberio {
             if (!live) return;
             var timer = new System.Windows.Forms.Timer { Interval = 200 };
             timer.Tick += delegate { Tick(); };
+            Disposed += delegate { timer.Dispose(); };
             timer.Start();
             if (setup == null) Start();
             else {

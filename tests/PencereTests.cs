@@ -40,6 +40,20 @@ public class PencereTests {
     }
 
     [Fact]
+    public void Try_again_after_a_failed_run_runs_it_again() {
+        string dir = T.Temp();
+        Updater up = T.Launcher(dir, T.Down);
+        using (var f = new LauncherForm(up, true, null)) {
+            f.Show();
+            Button again = T.Find<Button>(f, b => b.Text == Program.T("TEKRAR DENE", "TRY AGAIN"));
+            T.Pump(() => again.Visible);
+            Assert.Equal(Updater.Failed, up.Phase);
+            again.PerformClick();
+            T.Pump(() => T.Log(dir).Split('\n').Count(l => l.Contains("list: ")) == 2);
+        }
+    }
+
+    [Fact]
     public void Play_starts_the_game_in_its_folder_with_dx11() {
         string dir = T.Temp();
         Updater up = T.Launcher(dir, srv.Publish("oyna", T.Game()));
