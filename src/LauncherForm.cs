@@ -107,8 +107,9 @@ namespace Briberio {
         void Tick() {
             release.Text = up.Release;
             if (setup != null) {
+                long free = setup.Free;
                 sizes.Text = Program.T("Gereken: ", "Needed: ") + (setup.Need > 0 ? Updater.Gb(setup.Need) + " GB" : "?") + "    " +
-                             Program.T("Boş: ", "Free: ") + (setup.Free >= 0 ? Updater.Gb(setup.Free) + " GB" : "?");
+                             Program.T("Boş: ", "Free: ") + (free >= 0 ? Updater.Gb(free) + " GB" : "?");
                 error.Text = setup.Error ?? "";
                 return;
             }
