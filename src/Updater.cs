@@ -740,8 +740,9 @@ namespace Briberio
                 File.Move(Me, old);
                 File.Move(fresh, Me);
                 var args = new StringBuilder();
-                // Every argument is quoted; embedded quotes are dropped so they cannot split it.
-                foreach (string a in Args) args.Append('"').Append(a.Replace("\"", "")).Append("\" ");
+                // Every argument is quoted; embedded quotes are dropped so they cannot split it, and
+                // trailing backslashes are doubled so they do not escape the closing quote.
+                foreach (string a in Args) { string q = a.Replace("\"", ""); args.Append('"').Append(q).Append('\\', q.Length - q.TrimEnd('\\').Length).Append("\" "); }
                 var p = new ProcessStartInfo(Me, args.ToString());
                 p.UseShellExecute = false;
                 p.WorkingDirectory = dir;
