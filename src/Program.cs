@@ -301,8 +301,9 @@ namespace Briberio {
 
                 var sb = new StringBuilder();
                 // Embedded quotes are dropped and every argument is wrapped in quotes so values
-                // with spaces survive.
-                foreach (string a in args) sb.Append('"').Append(a.Replace("\"", "")).Append("\" ");
+                // with spaces survive; trailing backslashes are doubled so they do not escape the
+                // closing quote.
+                foreach (string a in args) { string q = a.Replace("\"", ""); sb.Append('"').Append(q).Append('\\', q.Length - q.TrimEnd('\\').Length).Append("\" "); }
                 Process.Start(new ProcessStartInfo(exe, sb.ToString()) { UseShellExecute = false, WorkingDirectory = dir });
                 return true;
             } catch { return false; }
