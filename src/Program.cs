@@ -116,8 +116,8 @@ namespace Briberio {
                 AttachConsole(-1);
                 up.Echo = true;
                 bool ok = up.Run();
-                // Phase 7 counts as success whatever Run returned.
-                return up.Phase == 7 || ok ? 0 : 1;
+                // Restarting counts as success whatever Run returned.
+                return up.Phase == Updater.Restarting || ok ? 0 : 1;
             }
 
             // Renders three fixed screens without showing a window: downloading, up to date and
@@ -129,9 +129,9 @@ namespace Briberio {
                     Setup sv = null;
                     // Shows 957349888 of 2231369728 bytes, about 43%. The setup page asks for
                     // 3093299200 bytes, which is 2950 MiB.
-                    if (which == 0) { up.Phase = 3; up.Total = 2231369728L; up.Done = 957349888L; up.Status = T("İndiriliyor...", "Downloading..."); }
-                    else if (which == 1) { up.Phase = 4; up.CanPlay = true; up.Status = T("Oyun güncel (v60). İyi oyunlar!", "The game is up to date (v60). Have fun!"); }
-                    else { up.Phase = 0; up.CanPlay = false; up.Status = ""; sv = new Setup(Install.DefaultFolder()) { Need = 3093299200L }; }
+                    if (which == 0) { up.Phase = Updater.Downloading; up.Total = 2231369728L; up.Done = 957349888L; up.Status = T("İndiriliyor...", "Downloading..."); }
+                    else if (which == 1) { up.Phase = Updater.Ready; up.CanPlay = true; up.Status = T("Oyun güncel (v60). İyi oyunlar!", "The game is up to date (v60). Have fun!"); }
+                    else { up.Phase = Updater.Idle; up.CanPlay = false; up.Status = ""; sv = new Setup(Install.DefaultFolder()) { Need = 3093299200L }; }
                     using (LauncherForm f = new LauncherForm(up, false, sv)) {
                         using (Bitmap bmp = new Bitmap(f.Width, f.Height)) {
                             // The form is never shown, so its controls must be created before
