@@ -101,7 +101,7 @@ namespace Briberio {
                     // with 0 and leaves the work to the started copy.
                     if (shot == null && kayitli != null && GameIn(kayitli) && Install.HandOver(kayitli, me, args)) return 0;
                     if (silent) dir = alt;
-                    else { var su = new Setup(kayitli ?? Install.DefaultFolder()); ask = su; dir = su.Dir; }
+                    else { ask = new Setup(kayitli ?? Install.DefaultFolder()); dir = ask.Dir; }
                 }
                 // When the own folder wins, a leftover "Briberio Oyun" is removed if it has no game
                 // executable and at most one file and one subfolder. Failures are ignored.

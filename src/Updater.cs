@@ -411,7 +411,7 @@ namespace Briberio
                             q.Timeout = 30000;
                             q.ReadWriteTimeout = 60000;
                             q.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
-                            using (HttpWebResponse r = (HttpWebResponse)q.GetResponse())
+                            using (WebResponse r = q.GetResponse())
                             using (Stream ss = r.GetResponseStream())
                             {
                                 int n;
@@ -536,7 +536,7 @@ namespace Briberio
         {
             try
             {
-                var m = Manifest.Parse(GetText(listUrl + (listUrl.Contains("?") ? "&" : "?") + "t=" + System.DateTime.UtcNow.Ticks));
+                var m = Manifest.Parse(GetText(listUrl + (listUrl.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks));
                 long s = 0;
                 if (m != null) foreach (Entry f in m.Files) s += f.Size;
                 return s;
