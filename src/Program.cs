@@ -259,10 +259,10 @@ namespace Briberio {
                     File.Copy(me, exe, true);
                     Program.DeleteFile(exe + ":Zone.Identifier");
                 }
-                string lis = Path.Combine(dir, ".briberio", "dosyalar.txt");
+                string manifest = Path.Combine(dir, ".briberio", "dosyalar.txt");
                 // An empty manifest marks the folder as installed for the game checks and for
                 // removal. An existing manifest is kept.
-                if (!File.Exists(lis)) File.WriteAllText(lis, "");
+                if (!File.Exists(manifest)) File.WriteAllText(manifest, "");
             } catch (Exception e) { return Program.T("Bu klasöre kurulamıyor (başka bir klasör seç): ", "Cannot install into this folder (pick another): ") + e.Message; }
 
             // Only shortcuts actually written are recorded, so removal deletes nothing else.
@@ -337,9 +337,9 @@ namespace Briberio {
             }
             int sayı = 0;
             try {
-                string maniLst = Path.Combine(dir, ".briberio", "dosyalar.txt");
-                if (File.Exists(maniLst)) {
-                    foreach (string s in File.ReadAllLines(maniLst, Encoding.UTF8)) {
+                string manifest = Path.Combine(dir, ".briberio", "dosyalar.txt");
+                if (File.Exists(manifest)) {
+                    foreach (string s in File.ReadAllLines(manifest, Encoding.UTF8)) {
                         string[] f = s.Split('\t');
                         // Only four-field lines with a relative path free of ".." are used, which
                         // keeps every delete inside the install folder.
@@ -363,9 +363,9 @@ namespace Briberio {
             } catch { }
             try {
                 using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(NotesKey)) {
-                    string kys = k == null ? null : k.GetValue("Kisayollar") as string;
-                    if (!string.IsNullOrEmpty(kys))
-                        foreach (string p in kys.Split('|')) if (p.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase)) try { File.Delete(p); } catch { }
+                    string links = k == null ? null : k.GetValue("Kisayollar") as string;
+                    if (!string.IsNullOrEmpty(links))
+                        foreach (string p in links.Split('|')) if (p.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase)) try { File.Delete(p); } catch { }
                 }
             } catch { }
             Forget();

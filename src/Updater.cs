@@ -106,10 +106,10 @@ namespace Briberio
             // ----------------- the release list -----------------
             Phase = Checking;
             Status = Program.T("Güncelleme denetleniyor...", "Checking for updates...");
-            string lv;
+            string text;
             // The ticks make every request URL unique, so no cache in between answers with an old
             // list.
-            try { lv = GetText(ListUrl + (ListUrl.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks); }
+            try { text = GetText(ListUrl + (ListUrl.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks); }
             catch (Exception ex)
             {
                 Log("list: " + ex.Message);
@@ -121,7 +121,7 @@ namespace Briberio
                 // With no server but a game on disk, the run counts as usable.
                 return has;
             }
-            var m = Manifest.Parse(lv);
+            var m = Manifest.Parse(text);
             if (m == null) throw new IOException(Program.T("Sürüm listesi okunamadı", "The release list could not be read"));
             // Every path of the list is checked before anything is written, so one bad path stops
             // the run with no change made.
@@ -462,20 +462,20 @@ namespace Briberio
                 string from = AltOf(e.Path);
                 if (e.Size >= m.PartMin && from != null && !claimed.Contains(from) && File.Exists(Full(from))) source.Add(from);
             }
-            var plan = new List<Entry>();
+            var files = new List<Entry>();
             // A file gets a plan only when it is at least PartMin and there is some local data to
             // take pieces from.
-            foreach (Entry e in need) if (e.Size >= m.PartMin && (source.Count > 0 || File.Exists(Full(e.Path)))) plan.Add(e);
-            if (plan.Count == 0) return needBytes;
+            foreach (Entry e in need) if (e.Size >= m.PartMin && (source.Count > 0 || File.Exists(Full(e.Path)))) files.Add(e);
+            if (files.Count == 0) return needBytes;
 
             // Phase, Total and Done now count the files being cut, not bytes.
             Phase = Hashing;
             Status = Program.T("Değişen parçalar aranıyor...", "Looking for the changed parts...");
-            Total = plan.Count;
+            Total = files.Count;
             Done = 0;
             var index = new Dictionary<string, Dictionary<string, Loc>>();
             long saved = 0;
-            foreach (Entry e in plan)
+            foreach (Entry e in files)
             {
                 Parts.Table t = null;
                 try
