@@ -299,14 +299,21 @@ namespace Briberio {
                 string exe = ExeIn(dir);
                 if (!File.Exists(exe)) { File.Copy(me, exe); Program.DeleteFile(exe + ":Zone.Identifier"); }
 
-                var sb = new StringBuilder();
-                // Embedded quotes are dropped and every argument is wrapped in quotes so values
-                // with spaces survive; trailing backslashes are doubled so they do not escape the
-                // closing quote.
-                foreach (string a in args) { string q = a.Replace("\"", ""); sb.Append('"').Append(q).Append('\\', q.Length - q.TrimEnd('\\').Length).Append("\" "); }
-                Process.Start(new ProcessStartInfo(exe, sb.ToString()) { UseShellExecute = false, WorkingDirectory = dir });
+                Process.Start(new ProcessStartInfo(exe, Quote(args)) { UseShellExecute = false, WorkingDirectory = dir });
                 return true;
             } catch { return false; }
+        }
+
+        /// <summary>
+        /// The command line that hands args on to the launcher HandOver or Updater.SelfUpdate starts.
+        /// Each argument is quoted so values with spaces survive; embedded quotes are dropped so
+        /// they cannot split it, and trailing backslashes are doubled so they do not escape the
+        /// closing quote.
+        /// </summary>
+        public static string Quote(string[] args) {
+            var sb = new StringBuilder();
+            foreach (string a in args) { string q = a.Replace("\"", ""); sb.Append('"').Append(q).Append('\\', q.Length - q.TrimEnd('\\').Length).Append("\" "); }
+            return sb.ToString();
         }
 
         // Kaldırma: manifestteki dosyaları siler, boşalan klasörleri budar, kısayolları ve kaydı kaldırır.

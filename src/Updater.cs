@@ -739,11 +739,7 @@ namespace Briberio
                 // launcher is moved aside.
                 File.Move(Me, old);
                 File.Move(fresh, Me);
-                var args = new StringBuilder();
-                // Every argument is quoted; embedded quotes are dropped so they cannot split it, and
-                // trailing backslashes are doubled so they do not escape the closing quote.
-                foreach (string a in Args) { string q = a.Replace("\"", ""); args.Append('"').Append(q).Append('\\', q.Length - q.TrimEnd('\\').Length).Append("\" "); }
-                var p = new ProcessStartInfo(Me, args.ToString());
+                var p = new ProcessStartInfo(Me, Install.Quote(Args));
                 p.UseShellExecute = false;
                 p.WorkingDirectory = dir;
                 Process.Start(p);
